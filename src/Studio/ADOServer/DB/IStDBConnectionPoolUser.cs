@@ -1,0 +1,10 @@
+namespace Studio.ADOServer.DB
+{
+  using System.Data;
+  using Studio.ADOServer.ADO;
+
+  internal interface IStDBConnectionPoolUser
+  {
+    IDbConnection OpenNewConnection();
+  }
+}

@@ -1,0 +1,16 @@
+using System.IO;
+using Studio.ADOServer;
+using Studio.Gateway.Identity;
+
+namespace Studio.ADOServer
+{
+	/// <summary>
+	/// In Authenticator, GetStream returns the replacement stream once Authenticate has run.
+	/// </summary>
+	public interface IAuthenticator: IRemoteUserIdentity
+    {
+        void Authenticate();
+
+        Stream GetStream();
+    }
+}

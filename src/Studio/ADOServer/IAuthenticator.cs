@@ -1,0 +1,11 @@
+using System.IO;
+using Studio.Gateway.Identity;
+
+namespace Studio.ADOServer
+{ 
+    public interface IAuthenticator : IRemoteUserIdentity
+    {
+      void Authenticate();
+      Stream GetStream();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Studio.Gateway.Identity
+{
+	/// <summary>
+	/// Authenticator reports Unidentified here until authentication succeeds.
+	/// </summary>
+	public interface IRemoteUserIdentity
+	{
+		GuestIdentity RemoteUserIdentity { get; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace Studio.Gateway.Identity
+{
+    public interface IRemoteUserIdentity
+    {
+	    GuestIdentity RemoteUserIdentity {get;}
+    }
+}
