@@ -5,7 +5,7 @@ using System.Data.SqlServerCe;
 
 namespace StADOSvr
 {
-	public class StProtocol
+	public class StProtocol : Studio.ADOServer.IStProtocol
 	{
 		private StADOSvr.Miscellaneous.StBuffer m_recvbuf = new StADOSvr.Miscellaneous.StBuffer();
 		private StADOSvr.Miscellaneous.StBuffer m_sndbuf = new StADOSvr.Miscellaneous.StBuffer();
@@ -40,6 +40,8 @@ namespace StADOSvr
 		int m_nTotsize;
 		int m_nState;
 		private int m_handle = -1, m_nClientVersion;
+		private long m_ID;
+		private Studio.ADOServer.StProtocolStatus m_status = Studio.ADOServer.StProtocolStatus.Created;
 
 		const byte CMD_ERROR	  = 0x00;
 		const byte CMD_VERSION	  = 0x01;
@@ -77,11 +79,40 @@ namespace StADOSvr
 			}
 		}
 
+		public int DBConnection
+		{
+			get
+			{
+				return m_handle;
+			}
+		}
+
+		public Studio.ADOServer.Miscellaneous.StConnectionType ConnectionType
+		{
+			get
+			{
+				return Studio.ADOServer.Miscellaneous.StConnectionType.StudioADO;
+			}
+		}
+
+		public Studio.ADOServer.StProtocolStatus Status
+		{
+			get
+			{
+				return m_status;
+			}
+		}
+
 		///////////////////////////////////////////////////////////////
 
 		public StProtocol()
 		{
 			Reset();
+		}
+
+		public StProtocol(long ID) : this()
+		{
+			m_ID = ID;
 		}
 
 		public void Reset()
@@ -130,7 +161,7 @@ namespace StADOSvr
 				CreateHeader();
 				CreateErrorMsg( ex.ErrorCode ,  ex.Message );
 				CreateFooter();
-				MainFrm.Trace( ex.Message );
+				StADOSvr.ADO.StDB.Trace( "[" + m_ID + "] " + ex.Message );
 				return true;
 			}
 			catch ( Exception ex )
@@ -147,7 +178,7 @@ namespace StADOSvr
 				CreateHeader();
                 CreateErrorMsg( (int)StErrors.SystemException , ex.Message );
 				CreateFooter();
-				MainFrm.Trace( ex.Message );
+				StADOSvr.ADO.StDB.Trace( "[" + m_ID + "] " + ex.Message );
 			}
 
 			return m_nState == SEND_ANSWER;
@@ -313,6 +344,7 @@ namespace StADOSvr
 		private void ExecuteVersion()
 		{	
 			m_nClientVersion = (int)m_recvbuf.GetValue();
+			m_status = Studio.ADOServer.StProtocolStatus.HasVersion;
 
 			m_sndbuf.Add( CMD_VERSION );
             m_sndbuf.AddValue(SERVER_VERSION);
@@ -346,6 +378,7 @@ namespace StADOSvr
             }
             
             
+            m_status = Studio.ADOServer.StProtocolStatus.Open;
             m_sndbuf.AddValue(m_handle);
 			m_sndbuf.AddValue(StADOSvr.ADO.StDB.IsConnected(m_handle));			        
 		}
@@ -356,6 +389,8 @@ namespace StADOSvr
 			int handle = (int)m_recvbuf.GetValue();
 			m_sndbuf.AddValue( handle );
 			StADOSvr.ADO.StDB.Close( handle );
+			if ( handle == m_handle ) m_handle = -1;
+			m_status = Studio.ADOServer.StProtocolStatus.Closed;
 		}
 
 
@@ -394,6 +429,7 @@ namespace StADOSvr
 			int count = (int)m_recvbuf.GetValue();
 			int offset = (int)m_recvbuf.GetValue();
 			
+			m_status = Studio.ADOServer.StProtocolStatus.HasQuery;
 			m_sndbuf.AddValue( StADOSvr.ADO.StDB.Query(	handle , 
 													fields , 
 													whereExpression , whereOperator , whereValue , 
@@ -408,6 +444,7 @@ namespace StADOSvr
 			
 			int handle = (int)m_recvbuf.GetValue();
 			StADOSvr.ADO.StDB.EndQuery( handle );
+			m_status = Studio.ADOServer.StProtocolStatus.ClosedQuery;
 
 			m_sndbuf.AddValue( handle );
 		}
@@ -632,7 +669,8 @@ namespace StADOSvr
 
 		private void ExecuteCloseServer()
 		{
-			MainFrm.StopServer();
+			m_status = Studio.ADOServer.StProtocolStatus.ToClose;
+			Studio.ADOServer.MainFrm.StopServer();
 		}
 
 		private void ExecuteAddSecQueryData()

@@ -10,4 +10,9 @@ namespace Studio.ADOServer
     public const byte TYPE_TIMESTAMP = 5;
     public const byte TYPE_NULL = 6;
   }
+
+  /// <summary>
+  /// Single-argument delegate, used for the authentication callback that takes a stream.
+  /// </summary>
+  public delegate T2 Func<T1, T2>(T1 arg);
 }

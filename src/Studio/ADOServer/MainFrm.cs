@@ -280,6 +280,7 @@ namespace Studio.ADOServer
 
 			listenerThread = new System.Threading.Thread(new System.Threading.ThreadStart(StTcpServer.ThreadProc));
 			listenerThread.Start();
+			StADOSvr.ADO.StDB.SetTracer(new Logger());
 			TraceTimer.Enabled = true;
 			// Loads icon resource 32512 of this module at 16x16 for the tray.
 			IntPtr hIcon = LoadImage(GetModuleHandle(null), "#" + 32512, 1, 16, 16, 0);

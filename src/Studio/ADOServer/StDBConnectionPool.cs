@@ -4,6 +4,7 @@ using System.Collections;
 using System.Threading;
 
 using Studio.ADOServer.Miscellaneous;
+using Studio.ADOServer.DB;
 
 namespace Studio.ADOServer
 {

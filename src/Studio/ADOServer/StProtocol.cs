@@ -1,3 +1,7 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+
 namespace Studio.ADOServer
 {
   public interface IStProtocol
@@ -35,4 +39,54 @@ namespace Studio.ADOServer
     ToClose = 5,
     Closed = 6
   }
+
+  #region Helpers
+    [Serializable()]
+	public class PacketProcessingException : Exception
+	{
+		public PacketProcessingException ()
+			: base ()
+		{
+
+		}
+		public PacketProcessingException (string message)
+			: base (message)
+		{
+
+		}
+	}
+
+    public static class StTcpSocketManager
+    {
+
+        public static string GetLocalEndPoint(Socket client)
+        {
+            if (client.LocalEndPoint is IPEndPoint)
+            {
+                IPEndPoint endPoint = (IPEndPoint)(client.LocalEndPoint);
+                return endPoint.Address.ToString() + ":" + endPoint.Port.ToString();
+            }
+            return "";
+        }
+
+        /// <summary>
+        /// Returns the remote TCP/IP endpoint as "address:port".
+        /// </summary>
+        /// <param name="client"></param>
+        /// <returns></returns>
+        public static string GetRemoteEndPoint(Socket client)
+        {
+            // Same format as GetLocalEndPoint. SingleConnectionAuthorization keeps only the part
+            // before the first ':'.
+            if (client.RemoteEndPoint is IPEndPoint)
+            {
+
+                IPEndPoint endPoint = (IPEndPoint)(client.RemoteEndPoint);
+                return endPoint.Address.ToString() + ":" + endPoint.Port.ToString();
+            }
+            return "";
+        }
+    }
+
+	#endregion
 }

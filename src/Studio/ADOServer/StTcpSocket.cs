@@ -5,6 +5,7 @@ using Studio.ADOServer.DB;
 using Studio.ADOServer.Miscellaneous;
 using System.IO;
 using System.Diagnostics;
+using StADOSvr;
 
 namespace Studio.ADOServer
 {

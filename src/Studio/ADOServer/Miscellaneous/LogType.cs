@@ -8,6 +8,7 @@ namespace Studio.ADOServer.Miscellaneous
   {
     trace = -1,
     none = 0,
+    debug = 5,
     information = 10,
     warning = 20,
     error = 30

@@ -1,5 +1,8 @@
 namespace Studio.Gateway.Identity
 {
+    /// <summary>
+    /// Authenticator reports Unidentified here until authentication succeeds.
+    /// </summary>
     public interface IRemoteUserIdentity
     {
 	    GuestIdentity RemoteUserIdentity {get;}
