@@ -517,7 +517,7 @@ namespace StADOSvr.ADO
 		/// <returns>Timestamp value without miliseconds (if need to convert then). </returns>
 		private object[] GetSaveValues( object[] values )
 		{
-			if( this.m_config.saveMSec != StDBConnection.MMS_ENABLED ) // Without miliseconds appended
+			if( this.m_config.saveMSec != StDBConnection.MMS_ENABLED || !this.m_config.saveBias ) // Timestamps to split or a bias to drop
 			{
 				// Splits each timestamp into the values that are saved. Physical index advances
 				// once per stored value, while i walks the configured values.
