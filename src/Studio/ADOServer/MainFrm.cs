@@ -285,7 +285,8 @@ namespace Studio.ADOServer
 			// Loads icon resource 32512 of this module at 16x16 for the tray.
 			IntPtr hIcon = LoadImage(GetModuleHandle(null), "#" + 32512, 1, 16, 16, 0);
 			notifyIcon.Add(hIcon);
-			this.Hide();
+			// Hidden once shown: Application.Run makes the form visible after Load.
+			this.BeginInvoke(new MethodInvoker(this.Hide));
 
 			// Logging stays off until this assignment, since Log checks menuStaticPause for null.
 			// Because the item then starts checked, messages are paused until the user unchecks
