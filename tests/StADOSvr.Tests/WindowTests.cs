@@ -140,6 +140,7 @@ namespace Studio.ADOServer.Tests
         string log = program.LogText();
         Assert.False(program.Menu(1, 0).Checked);
         Assert.Matches(new Regex(@"^\[\d{4}-\d{1,2}-\d{1,2} \d{1,2}:\d{1,2}:\d{1,2}\.\d{1,3}\] .*Communication established", RegexOptions.Multiline), log);
+        Assert.Contains("] Identity: Communication established", log);
         Assert.DoesNotContain("while paused", log);
         Assert.DoesNotContain("debug line", log);
       }
