@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using StADOSvr.ADO;
 using StADOSvr.Miscellaneous;
 using Xunit;
 
@@ -105,6 +106,21 @@ namespace Studio.ADOServer.Tests
         int handle = OpenItems(client);
         Assert.Equal(2, client.Query(handle, new[] { 0, 1 }, new object[] { Cmd.GREATER, 2, 2.0 }, new object[] { 0, false }));
         Assert.Equal(new[] { "pad", "ink" }, client.GetRegisters(handle, 0, 10, 2).Select(r => (string)r[1]).ToArray());
+
+        Assert.Equal(3, client.Query(handle, new[] { 0, 1 }, new object[0], new object[] { 0, false }));
+        Assert.Equal(new[] { "pad", "ink", "pen" }, client.GetRegisters(handle, 0, 10, 2).Select(r => (string)r[1]).ToArray());
+      }
+    }
+
+    [Fact]
+    public void A_text_too_long_for_the_wire_answers_an_error()
+    {
+      using (GatewayClient client = new GatewayClient(m_server.Port))
+      {
+        int handle = OpenItems(client);
+        Stored("UPDATE Items SET Name = replace(hex(zeroblob(20000)), '0', 'x') WHERE Id = 2");
+        client.Query(handle, new[] { 0, 1, 2 }, new object[0], new object[0]);
+        Assert.Equal(-22, client.ExpectError(Cmd.GET_REGISTERS, b => { b.AddValue(handle); b.AddValue(0); b.AddValue(10); }).Key);
       }
     }
 
@@ -140,6 +156,15 @@ namespace Studio.ADOServer.Tests
         });
         Assert.Equal(1, answer.GetValue());
         Assert.Equal("pen,ink2,pad", Names());
+
+        client.Expect(Cmd.UPDATE, b =>
+        {
+          b.AddValue(handle);
+          GatewayClient.AddInts(b, new[] { 1 });
+          b.AddValue((object)null);
+          GatewayClient.AddTriples(b, new object[] { Cmd.EQUAL, 0, 3 });
+        });
+        Assert.Equal(DBNull.Value, Stored("SELECT Name FROM Items WHERE Id = 3").Single()[0]);
       }
     }
 
@@ -186,6 +211,48 @@ namespace Studio.ADOServer.Tests
         Assert.True((bool)answer.GetValue());
         Assert.Equal("pen,ink2,pad", Names());
         Assert.Equal("ink2", client.GetRegisters(handle, 1, 1, 3).Single()[1]);
+      }
+    }
+
+    [Fact]
+    public void UpdateCurrent_that_cannot_reconnect_within_the_retry_interval_answers_an_error()
+    {
+      using (GatewayClient client = new GatewayClient(m_server.Port))
+      {
+        int handle = client.Open(m_file, "Items", Columns, Types, new[] { 0 }, c => c.retryInterval = 10000);
+        client.Add(handle, 1, "pen", 1.5, 0);
+        client.Add(handle, 2, "ink", 2.25, 0);
+        client.Query(handle, new[] { 0, 1, 2 }, new object[0], new object[0]);
+        // A failed add closes the connection.
+        client.ExpectError(Cmd.ADD, b => { b.AddValue(handle); GatewayClient.AddArray(b, new object[] { 1, "pen", 1.5, 0 }); });
+
+        KeyValuePair<int, string> error = client.ExpectError(Cmd.UPDATE_CURRENT, b =>
+        {
+          b.AddValue(handle);
+          b.AddValue(1);
+          GatewayClient.AddInts(b, new[] { 1 });
+          b.AddValue("ink2");
+        });
+        Assert.Equal("Fail to update register", error.Value);
+        Assert.Equal("ink", client.GetRegisters(handle, 1, 1, 3).Single()[1]);
+      }
+    }
+
+    [Fact]
+    public void A_shared_connection_closed_by_a_failed_add_is_opened_again_and_kept_for_its_new_holder()
+    {
+      using (GatewayClient first = new GatewayClient(m_server.Port))
+      using (GatewayClient second = new GatewayClient(m_server.Port))
+      {
+        int handle = OpenItems(first);
+        int other = second.Open(m_file, "Items", Columns, Types, new[] { 0 }, c => c.retryInterval = 10000);
+        first.ExpectError(Cmd.ADD, b => { b.AddValue(handle); GatewayClient.AddArray(b, new object[] { 1, "pen", 1.5, 0 }); });
+
+        second.Add(other, 4, "cap", 0.5, 0);
+        // The first handle lets go of the connection that was closed, not of the one opened again.
+        first.Expect(Cmd.CLOSE, b => b.AddValue(handle));
+        second.Add(other, 5, "lid", 0.25, 0);
+        Assert.Equal("pen,ink,pad,cap,lid", Names());
       }
     }
 
@@ -299,6 +366,37 @@ namespace Studio.ADOServer.Tests
 
         client.Query(handle, new[] { 0, 1, 2 }, new object[0], new object[0]);
         Assert.Equal(new object[] { 1, "pen", 1.5, 7 }, client.GetRegisters(handle, 0, 10, 4).Single());
+      }
+    }
+
+    [Fact]
+    public void Config_sends_its_retry_interval_in_seconds_and_reads_it_back_unchanged()
+    {
+      StDBConfig config = new StDBConfig { retryInterval = 5000 };
+      StBuffer buffer = new StBuffer();
+      config.ToBuffer(buffer);
+      Assert.Equal(5000, config.retryInterval);
+      StDBConfig read = new StDBConfig();
+      read.FromBuffer(buffer);
+      Assert.Equal(5000, read.retryInterval);
+    }
+
+    [Fact]
+    public void Separate_milliseconds_are_compared_and_sorted_with_their_time()
+    {
+      using (GatewayClient client = new GatewayClient(m_server.Port))
+      {
+        DateTime t = new DateTime(2026, 12, 13, 10, 20, 30);
+        int handle = client.Open(m_file, "Log", new[] { "Id", "Start", "End" }, new[] { 1, 5, 5 }, new[] { 0 }, c => c.saveMSec = 3);
+        client.Add(handle, 1, t, t.AddMilliseconds(900), 0);
+        client.Add(handle, 2, t.AddMilliseconds(456), t.AddMilliseconds(100), 0);
+        client.Add(handle, 3, null, t.AddMilliseconds(500), 0);
+
+        Assert.Equal(1, client.Query(handle, new[] { 0 }, new object[] { 1, 1, t.AddMilliseconds(456) }, new object[0]));
+        Assert.Equal(2, client.Query(handle, new[] { 0 }, new object[] { 1, 1, null }, new object[0]));
+
+        client.Query(handle, new[] { 0 }, new object[] { Cmd.GREATER, 0, 0 }, new object[] { 2, true });
+        Assert.Equal(new object[] { 2, 3, 1 }, client.GetRegisters(handle, 0, 10, 1).Select(r => r[0]).ToArray());
       }
     }
 

@@ -36,13 +36,12 @@ namespace StADOSvr.ADO
 			buf.AddValue(connection);
 			buf.AddValue(user);
 			buf.AddValue(pass);
-			buf.AddValue(retryInterval);		
 
 			// WA por problemas de compatibilidad ya
 			// que esta habiendo desbordamiento de 
 			// valores (el maximo solo puede aceptar)
 			// 2147483. Pasamos en Segundos.
-			retryInterval /= 1000;
+			buf.AddValue(retryInterval / 1000);
 
 			buf.AddValue(table);
 			buf.AddValue(autoCreate);

@@ -990,7 +990,7 @@ namespace StADOSvr.ADO
 				switch( criteria )
 			{
 				case CRITERIA_EQUAL: return GetColumn( col ) + " IS NULL AND " + GetColumn( col + 1 ) + " IS NULL";
-				case CRITERIA_NOT_EQUAL: return GetColumn( col ) + " IS NOT NULL AND " + GetColumn( col + 1 ) + " IS NULL";
+				case CRITERIA_NOT_EQUAL: return "( " + GetColumn( col ) + " IS NOT NULL OR " + GetColumn( col + 1 ) + " IS NOT NULL )";
 				default: throw new StADOException( m_config, null, null, "(null) value cannot be used with this operator" );
 			} // switch
 			
@@ -1002,7 +1002,7 @@ namespace StADOSvr.ADO
 			switch( criteria )
 			{
 				case CRITERIA_EQUAL: cmp1 = "="; cmp2 = "="; op = "AND"; break;
-				case CRITERIA_NOT_EQUAL: cmp1 = "<>"; cmp2 = "<>"; op = "AND"; break;
+				case CRITERIA_NOT_EQUAL: cmp1 = "<>"; cmp2 = "<>"; break;
 				case CRITERIA_GREATER: cmp1 = ">";  cmp2 = ">";  break;
 				case CRITERIA_GREATER_EQUAL: cmp1 = ">";  cmp2 = ">=";  break;
 				case CRITERIA_LESS: cmp1 = "<";  cmp2 = "<"; break;
@@ -1078,9 +1078,9 @@ namespace StADOSvr.ADO
 				for( int j = 0; j < cols.Length; j++ )
 					if( CanAddParameter( criterias, j ) )
 				{
-					// A null value adds no parameter, matching CreateCriteria and CreateUpdateCmd,
-					// which then emit IS NULL or leave the value out.
-					if( valuesParam[valueIndex] != null && valuesParam[valueIndex] != DBNull.Value )
+					// A null value adds no parameter, matching CreateCriteria, which then emits IS
+					// NULL; in UPDATE mode it is bound, since CreateUpdateCmd has a placeholder for it.
+					if( singleMs || ( valuesParam[valueIndex] != null && valuesParam[valueIndex] != DBNull.Value ) )
 					{
 						cmd.Parameters.Add( CreateNewParam( i++, valuesParam[valueIndex], cmd ) );
 	
@@ -1103,7 +1103,7 @@ namespace StADOSvr.ADO
 			else for( int j = 0; j < cols.Length; j++ )
 				if( CanAddParameter( criterias, j ) )
 				{
-					if( valuesParam[valueIndex] != null && valuesParam[valueIndex] != DBNull.Value )
+					if( singleMs || ( valuesParam[valueIndex] != null && valuesParam[valueIndex] != DBNull.Value ) )
 					{
 						cmd.Parameters.Add( CreateNewParam( i, valuesParam[valueIndex], cmd ) );
 						i++;
@@ -1315,15 +1315,15 @@ namespace StADOSvr.ADO
 				int result = Update( cols, values, criterias, criteriaCols, criteriaValues );
 				
 				// The buffered row is changed only when the database reported at least one
-				// affected row.
-				if( result != 0 )
+				// affected row; -1 means no connection.
+				if( result > 0 )
 				{
 					// Set values
 					for( int i = 0; i < cols.Length; i++ )
 						curValues[cols[i]] = values[i];
 				}
 				
-				if( result == 0 )
+				if( result <= 0 )
 					return false;
 				return true;
 			}
@@ -1443,9 +1443,7 @@ namespace StADOSvr.ADO
 					for( int i = 0; i < orderCols.Length; i++ )
 					{
 						strSortby += GetColumn( m_colIndexes[orderCols[i]] ) + (ascOrder[i] ? " ASC, " : " DESC, ");
-						// The type test uses the configured index on the physical types array,
-						// unlike the column name in the same loop.
-						if( m_types[orderCols[i]] == StDB.TYPE_TIMESTAMP ) 
+						if( m_types[m_colIndexes[orderCols[i]]] == StDB.TYPE_TIMESTAMP ) 
 							strSortby += GetColumn( m_colIndexes[orderCols[i]]+1 ) + (ascOrder[i] ? " ASC, " : " DESC, ");
 					}
 				}
@@ -1477,14 +1475,10 @@ namespace StADOSvr.ADO
 				// Use criterias or not
 				if( condition == null || condition.Length < 1 )
 				{
-					// Sort order is only added when criterias are given; a query without criterias
-					// or with a manual condition gets no ORDER BY.
 					if( criterias != null )
 					{
 						cmdText += CreateCriteria( 0, criterias, criteriaCols, criteriaValues );
 						FillValues( 0, cmd, criteriaCols, criteriaValues, criterias );
-						
-						cmdText += strSortby;
 					}
 				}
 				else // Use suppliled condition, skip generated condition
@@ -1492,6 +1486,7 @@ namespace StADOSvr.ADO
 					// A supplied condition is added as raw SQL and no parameters are bound.
 					cmdText += " WHERE " + condition;
 				}
+				cmdText += strSortby;
 				
 				cmd.CommandText = cmdText;
 				
@@ -1662,6 +1657,7 @@ namespace StADOSvr.ADO
 					{
 						m_connectionPool.Remove( m_config.connection ); 
 						m_connection = null;
+						item = null;
 					}
 				} // try
 				finally 
@@ -1740,7 +1736,8 @@ namespace StADOSvr.ADO
 				StDBConnectionItem item =
 					(StDBConnectionItem) m_connectionPool[m_config.connection];
 				
-				if( item != null )
+				// An entry opened again after this connection was found closed is not this one's.
+				if( item != null && item.Instance == this.m_connection )
 				{
 					item.Free();
 					// The pool entry is removed once no user is left.

@@ -18,6 +18,11 @@ namespace StADOSvr.ADO
             m_count = 1;
         }
 
+        public IDbConnection Instance
+        {
+            get { return m_connection; }
+        }
+
         public IDbConnection Get()
         {
             m_count++;

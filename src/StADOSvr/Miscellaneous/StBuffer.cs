@@ -256,12 +256,12 @@ namespace StADOSvr.Miscellaneous{
 
 		/// <summary>
 		/// Length is a 16-bit count of UTF-16 chars, two bytes each: "abc" takes 2 + 6 = 8 bytes,
-		/// or 9 with the tag.
+		/// or 9 with the tag. A string longer than 32767 chars throws OverflowException.
 		/// </summary>
 		public void Add(string data)
 		{			
 			char[] buf = data.ToCharArray();
-			short len = (short)buf.Length;
+			short len = checked((short)buf.Length);
 
 			EnsureCapacity(len * 2);
 			Add(len);
