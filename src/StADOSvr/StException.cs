@@ -33,11 +33,11 @@ namespace StADOSvr
 				case StErrors.ProtocolCmd:
 					return MainFrm.CultureString("ProtocolCmd");
 				case StErrors.ProtocolCs:
-					return MainFrm.CultureString("ProtocolCmd");
+					return MainFrm.CultureString("ProtocolCs");
 				case StErrors.ProtocolEtx:
-					return MainFrm.CultureString("ProtocolCmd");
+					return MainFrm.CultureString("ProtocolEtx");
 				case StErrors.ProtocolDt:
-					return MainFrm.CultureString("ProtocolCmd");										
+					return MainFrm.CultureString("ProtocolDt");										
 			}
 			// Errors not listed get an empty message.
 			return "";

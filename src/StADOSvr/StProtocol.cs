@@ -336,6 +336,9 @@ namespace StADOSvr
 					ExecuteAddSecQueryData();
 					break;
 
+				default:
+					Error( StErrors.ProtocolCmd );
+					break;
 			}
 			
 			CreateFooter();

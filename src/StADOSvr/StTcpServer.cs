@@ -44,9 +44,10 @@ namespace StADOSvr
 
 		public static void ThreadProc()
 		{		
+			TcpListener listener = null;
 			try 
 			{
-				TcpListener listener = new TcpListener(IPAddress.Any , port);
+				listener = new TcpListener(IPAddress.Any , port);
 				listener.Start();
 			
 				while ( !end ) // end thread
@@ -81,10 +82,14 @@ namespace StADOSvr
             }
             finally
             {
-				for ( int i=0 ; i<clientList.Count ; i++ )
+				if ( listener != null ) listener.Stop();
+				lock ( clientList )
 				{
-					StTcpSocket stsocket = (StTcpSocket)(clientList[i]);
-					stsocket.Close();
+					for ( int i=0 ; i<clientList.Count ; i++ )
+					{
+						StTcpSocket stsocket = (StTcpSocket)(clientList[i]);
+						stsocket.Close();
+					}
 				}
             }
 

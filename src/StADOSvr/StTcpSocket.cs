@@ -82,6 +82,7 @@ namespace StADOSvr
             {
                 MainFrm.Trace("Exception: " + e.Message);
                 if (protocol != null) protocol.Destroy();
+                StTcpServer.RemoveSocket( this );
             }
 		}
 	}

@@ -96,6 +96,7 @@ namespace System.Data.SqlServerCe
 				case SqlDbType.Bit: DbType = DbType.Boolean; break;
 				case SqlDbType.Int: DbType = DbType.Int32; break;
 				case SqlDbType.Real: DbType = DbType.Single; break;
+				case SqlDbType.Float: DbType = DbType.Double; break;
 				case SqlDbType.DateTime: DbType = DbType.DateTime; break;
 				case SqlDbType.NChar: DbType = DbType.StringFixedLength; break;
 			}

@@ -410,11 +410,10 @@ namespace StADOSvr.ADO
 			}
 			catch( Exception e )
 			{
-				// On failure the error is traced and null is returned, which the caller then adds
-				// as a parameter.
+				// On failure the error is traced and thrown on to the caller.
 				StDB.Trace( e.Message );
+				throw;
 			} // Invoke error
-			return null;
 		}
 		
 		/// <summary>Create and fill the insert command parameters, and cache then. </summary>
@@ -460,7 +459,7 @@ namespace StADOSvr.ADO
 								this.m_InsertParameters.Add( new SqlCeParameter( this.GetParam( i, false ), SqlDbType.NChar ) );
 								break;
 							case StDB.TYPE_DOUBLE: 
-								this.m_InsertParameters.Add( new SqlCeParameter( this.GetParam( i, false ), SqlDbType.Real ) );
+								this.m_InsertParameters.Add( new SqlCeParameter( this.GetParam( i, false ), SqlDbType.Float ) );
 								break;
 							case StDB.TYPE_BOOL: 
 								this.m_InsertParameters.Add( new SqlCeParameter( this.GetParam( i, false ), SqlDbType.Bit ) );
@@ -619,7 +618,7 @@ namespace StADOSvr.ADO
 				} // try
 				catch( Exception exc ) // Insert error
 				{ 
-					for( int i = 0; i < cmd.Parameters.Count; i++ )
+					for( int i = 0; cmd != null && i < cmd.Parameters.Count; i++ )
 					{
 						IDbDataParameter p = (IDbDataParameter) cmd.Parameters[i];
 						StDB.Trace( p.Value.GetType().FullName );
@@ -735,6 +734,7 @@ namespace StADOSvr.ADO
 			int posDataReader = 0;
 			for( int i = 0, n = this.m_typesQuery.Length; i < n; ++i )
 			{
+				int colPos = posDataReader;
 				try
 				{
 					values[i] = GetColValue( posDataReader );
@@ -788,6 +788,9 @@ namespace StADOSvr.ADO
 						case StDB.TYPE_TEXT: values[i] = 0; break;
 						case StDB.TYPE_TIMESTAMP: values[i] = new DateTime( 1900, 1, 1 ); break;
 					}
+					// The next column is read at its own position, past a "_ms" column too.
+					posDataReader = colPos + ( this.m_config.saveMSec == StDBConnection.MMS_SEPARATE && 
+						this.m_typesQuery[i] == StDB.TYPE_TIMESTAMP ? 2 : 1 );
 					StDB.Trace( exc.Message );
 				}
 			}
@@ -1590,8 +1593,9 @@ namespace StADOSvr.ADO
 		{
 			for( int i = 0; i < StDBConnection.CONNECTIONS; i++ )
 			{
-				if( m_connection != null && m_connection.State != ConnectionState.Closed ) 
-					m_connection.Close();
+				IDbConnection connection = ( i == StDBConnection.MAIN ) ? m_connection : m_queryConnection;
+				if( connection != null && connection.State != ConnectionState.Closed ) 
+					connection.Close();
 			}
 		}
 		
