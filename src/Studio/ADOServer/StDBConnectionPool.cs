@@ -119,9 +119,9 @@ namespace Studio.ADOServer
 			// Tunning sources of Obejct in key value, value is variable
 			string key = null;
 			IDbConnection connection = null;
-			// Pool keys are upper-cased, so connection strings that differ only in case share one
-			// connection.
-			string upperKey = sConnectionString.ToUpper();
+			// Pool keys are the connection strings as given, so strings that differ only in case,
+			// such as in a password, never share a connection.
+			string upperKey = sConnectionString;
 
 			try
 			{
@@ -211,18 +211,20 @@ namespace Studio.ADOServer
 		/// 關閉資料庫連線。
 		/// </summary>
 		/// <param name="connectionString">連線字串。</param>
-		internal static void Close(string connectionString)
+		/// <param name="connection">The connection that Open returned.</param>
+		internal static void Close(string connectionString, IDbConnection connection)
 		{
 			try
 			{
 				lock (m_connectionPool) 
 				{
-					string upperKey = connectionString.ToUpper();					
+					string upperKey = connectionString;					
 					
 					// Release a connection flag in ADOServer			
 					StDBConnectionPoolItem item = (StDBConnectionPoolItem) m_connectionPool[upperKey];
 
-					if (item != null)
+					// An item opened again after this connection was found closed is not this one's.
+					if (item != null && item.Instance == connection)
 					{
 						item.Free();
 						// The entry is removed from the pool once its last reference is freed.

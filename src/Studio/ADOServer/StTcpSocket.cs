@@ -170,8 +170,11 @@ namespace Studio.ADOServer
         }
         catch { }
         #endregion
-        if (m_protocol != null)
-          m_protocol.Destroy();
+        try
+        {
+          Close();
+        }
+        catch { }
 
         m_Status = (e is PacketProcessingException) ? StTcpSocketStatus.PacketProcessingError : StTcpSocketStatus.GenericError;
         StTcpServer.RemoveSocket(this);
