@@ -98,8 +98,8 @@ namespace Studio.ADOServer
 				// hold its lock.
 				Monitor.Enter(messages);
 				DateTime dtNow = DateTime.Now;
-				// Fields are not zero-padded, so 9:05:03.007 reads as "9:5:3.7". The millisecond
-				// comes from a second DateTime.Now call and can differ from dtNow.
+				// Fields but the millisecond are not zero-padded, so 9:05:03.007 reads as
+				// "9:5:3.007".
 				string sDateTimeNow = "[" 
 					+ dtNow.Year 
 					+ "-" + dtNow.Month 
@@ -107,7 +107,7 @@ namespace Studio.ADOServer
 					+ " " + dtNow.Hour 
 					+ ":" + dtNow.Minute
 					+ ":" + dtNow.Second
-					+ "." + DateTime.Now.Millisecond
+					+ "." + dtNow.Millisecond.ToString("000")
 					+ "]";
 
 				// Add message

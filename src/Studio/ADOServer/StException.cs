@@ -89,16 +89,14 @@ namespace Studio.ADOServer
                 case StErrors.ProtocolCmd:
                     return StResourceMgr.GetString("ProtocolCmd");
 
-                // ProtocolCs, ProtocolEtx and ProtocolDt all return the "ProtocolCmd" resource
-                // text, so their messages match ProtocolCmd; tell them apart by ErrorCode.
                 case StErrors.ProtocolCs:
-                    return StResourceMgr.GetString("ProtocolCmd");
+                    return StResourceMgr.GetString("ProtocolCs");
 
                 case StErrors.ProtocolEtx:
-                    return StResourceMgr.GetString("ProtocolCmd");
+                    return StResourceMgr.GetString("ProtocolEtx");
 
                 case StErrors.ProtocolDt:
-                    return StResourceMgr.GetString("ProtocolCmd");
+                    return StResourceMgr.GetString("ProtocolDt");
 
                 default:
                     // An undefined enum value produces an empty message.

@@ -96,6 +96,7 @@ namespace Studio.ADOServer
     /// </summary>
     public static void ThreadProc()
     {
+      TcpListener l = null;
       try
       {
         AuthenticationType authMechanism;
@@ -109,7 +110,7 @@ namespace Studio.ADOServer
             authMechanism = AuthenticationType.mTLS;
         }
 
-        TcpListener l = new TcpListener(IPAddress.Any, port);
+        l = new TcpListener(IPAddress.Any, port);
 
         l.Start();
         while (!end)
@@ -140,6 +141,11 @@ namespace Studio.ADOServer
                   throw e;
                 }
                 catch (AuthenticationFailedException e)
+                {
+                  s.Close();
+                  throw e;
+                }
+                catch (Exception e)
                 {
                   s.Close();
                   throw e;
@@ -192,12 +198,17 @@ namespace Studio.ADOServer
       #endregion
       finally
       {
-        for (int i = 0; i < clientList.Count; i++)
+        if (l != null)
+          l.Stop();
+        lock (clientList)
         {
-          StTcpSocket sockclient = (StTcpSocket)clientList[i];
-          sockclient.Close();
+          for (int i = 0; i < clientList.Count; i++)
+          {
+            StTcpSocket sockclient = (StTcpSocket)clientList[i];
+            sockclient.Close();
+          }
+          clientList.Clear();
         }
-        clientList.Clear();
         StTracer.End();
       }
     } // end of the ThreadProc method

@@ -88,7 +88,7 @@ namespace Studio.ADOServer
     {
       if (m_writer != null)
       {
-        lock (m_writer)
+        lock (m_locker)
         {
           try
           {
